@@ -120,8 +120,7 @@ internal sealed class Servers : IDisposable
     {
         Process? process;
         lock (_gate) if (!_running.Remove(id, out process)) return;
-        process.Kill(true);
-        process.WaitForExit();
+        using (process) { process.Kill(true); process.WaitForExit(); }
         Raise();
     }
 
