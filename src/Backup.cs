@@ -38,8 +38,7 @@ internal sealed class Backup : IMoreData
     public void ImportFrom(string folder)
     {
         var file = Path.Combine(folder, "more", Name);
-        // Nothing happens if the file is missing or larger than 4 MiB (4 * 1024 * 1024 = 4,194,304
-        // bytes).
+        // Nothing happens if the file is missing or larger than 4 MiB.
         if (!File.Exists(file) || new FileInfo(file).Length > 4 * 1024 * 1024) return;
         Servers.Saved saved;
         try { saved = JsonSerializer.Deserialize<Servers.Saved>(File.ReadAllBytes(file), AtomicFile.Json) ?? new Servers.Saved(); }
