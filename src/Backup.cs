@@ -30,9 +30,9 @@ internal sealed class Backup : IMoreData
     public void ExportTo(string folder)
     {
         // With no servers file yet there is nothing to export.
-        if (!File.Exists(Servers.File_)) return;
+        if (!File.Exists(Servers.FilePath)) return;
         Directory.CreateDirectory(Path.Combine(folder, "more"));
-        File.Copy(Servers.File_, Path.Combine(folder, "more", Name), true);
+        File.Copy(Servers.FilePath, Path.Combine(folder, "more", Name), true);
     }
 
     public void ImportFrom(string folder)
@@ -47,8 +47,8 @@ internal sealed class Backup : IMoreData
         Directory.CreateDirectory(Servers.Root);
         // The current list is kept as ".before-import" before it is replaced, and each import
         // overwrites that copy.
-        if (File.Exists(Servers.File_)) File.Copy(Servers.File_, Servers.File_ + ".before-import", true);
-        AtomicFile.Write(Servers.File_, new Servers.Saved { Servers = servers });
+        if (File.Exists(Servers.FilePath)) File.Copy(Servers.FilePath, Servers.FilePath + ".before-import", true);
+        AtomicFile.Write(Servers.FilePath, new Servers.Saved { Servers = servers });
         Log.Info($"backup: {servers.Count} servers restored, all switched off");
     }
 

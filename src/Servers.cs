@@ -13,7 +13,7 @@ internal sealed class Servers : IDisposable
     internal static string Root => Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Bridge", "Server");
 
-    internal static string File_ => Path.Combine(Root, "servers.json");
+    internal static string FilePath => Path.Combine(Root, "servers.json");
 
     internal sealed class Saved { public List<ServerConfig> Servers { get; set; } = []; }
 
@@ -28,7 +28,7 @@ internal sealed class Servers : IDisposable
 
     public Servers()
     {
-        _list = File.Exists(File_) ? JsonSerializer.Deserialize<Saved>(File.ReadAllBytes(File_), AtomicFile.Json)?.Servers ?? [] : [];
+        _list = File.Exists(FilePath) ? JsonSerializer.Deserialize<Saved>(File.ReadAllBytes(FilePath), AtomicFile.Json)?.Servers ?? [] : [];
         foreach (var server in _list.Where(s => s.StartWithBridge)) StartOrWarn(server);
     }
 
@@ -91,7 +91,7 @@ internal sealed class Servers : IDisposable
 
     private void Raise() => Changed?.Invoke(List());
 
-    private void Write() { Directory.CreateDirectory(Root); AtomicFile.Write(File_, new Saved { Servers = _list }); }
+    private void Write() { Directory.CreateDirectory(Root); AtomicFile.Write(FilePath, new Saved { Servers = _list }); }
 
     private void Start(ServerConfig server)
     {

@@ -100,7 +100,7 @@ public sealed class ServerTests : IDisposable
         Assert.False(Directory.Exists(Servers.Root));
         var before = Saved();
         new Backup().ImportFrom(Data);
-        Assert.Contains(before, File.ReadAllText(Servers.File_ + ".before-import"));
+        Assert.Contains(before, File.ReadAllText(Servers.FilePath + ".before-import"));
         File.WriteAllText(Data + "/more/servers.json", "{");
         new Backup().ImportFrom(Data);
         Assert.Equivalent(new { Id = id, StartWithBridge = false, RestartOnCrash = false }, Assert.Single(new Servers().List()).Server);
